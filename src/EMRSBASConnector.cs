@@ -427,14 +427,15 @@ namespace EvsaRex.EMRSBulkUpload {
             success_response = true;
 
             try {
-                // Cleared before parsing. A failure partway through leaves only the categories
-                // read so far.
-                CategoryList.Clear();
-
                 foreach (Message m in e.GetMessages()) {
                     _logger.Debug(m);
 
                     if (m.HasElement(_acts_for_bpid_response)) {
+                        // Cleared before parsing an answer, so an error answer leaves the
+                        // placeholders in place. A failure partway through leaves only the
+                        // categories read so far.
+                        CategoryList.Clear();
+
                         var s = m.GetElement(_acts_for_bpid_response).GetElement("Success");
 
                         _batch_id = s.GetElementAsInt32("BatchID");

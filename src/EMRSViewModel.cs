@@ -28,29 +28,6 @@ namespace EvsaRex.EMRSBulkUpload
     }
 
     /// <summary>
-    /// Encapsulates the context of a Process Operation request (used by the MainWindow ViewModel)
-    /// </summary>
-    struct ProcOpRequestParams
-    {
-        internal string FileName;
-        internal string BPID;
-        internal int BatchID;
-        internal int CategoryID;
-        internal int ActivityID;
-        internal int OperationID;
-    }
-
-    struct ProcOpContext
-    {
-        // This is a repository of "universal operation context" which is independent
-        // of requests, but may be employed in variety of ways across multiple requests
-        // (but within a single operation)
-        internal object FilterData;
-        internal bool IsFirstChunk;
-        internal bool IsLastChunk;
-    }
-
-    /// <summary>
     /// An Indices object for elements in the Categories list that represents former holders of a transient value.
     /// Since this is an integer value it is also used as the CategoryId ValueHolder
     /// </summary>
