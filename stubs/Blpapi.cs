@@ -31,19 +31,14 @@ namespace Bloomberglp.Blpapi {
     }
 
     /// <summary>
-    /// Correlates a request with the messages answering it: either a number the library assigns or
-    /// the caller's object
+    /// Correlates a request with the messages answering it; the caller's object, if any, comes
+    /// back on them
     /// </summary>
     public class CorrelationID {
-        private static long _next_value;
-
-        private readonly long _value;
-
         public bool IsObject { get; }
         public object Object { get; }
 
         public CorrelationID() {
-            _value = System.Threading.Interlocked.Increment(ref _next_value);
         }
 
         public CorrelationID(object obj) {
@@ -52,13 +47,8 @@ namespace Bloomberglp.Blpapi {
         }
 
         public CorrelationID(CorrelationID other) {
-            _value = other._value;
             IsObject = other.IsObject;
             Object = other.Object;
-        }
-
-        public override string ToString() {
-            return IsObject ? "CorrelationID(" + Object + ")" : "CorrelationID(" + _value + ")";
         }
     }
 
@@ -72,7 +62,7 @@ namespace Bloomberglp.Blpapi {
 
         public string Name { get; }
 
-        public Element(string name) {
+        internal Element(string name) {
             Name = name;
         }
 
