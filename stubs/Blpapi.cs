@@ -60,7 +60,7 @@ namespace Bloomberglp.Blpapi {
         private readonly List<Element> _elements = new List<Element>();
         private readonly List<object> _values = new List<object>();
 
-        public string Name { get; }
+        internal string Name { get; }
 
         internal Element(string name) {
             Name = name;
