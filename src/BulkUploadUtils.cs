@@ -80,7 +80,7 @@ namespace EvsaRex.EMRSBulkUpload {
                 _do_activity(i);
 
                 if (_at_boundary(i+=1))
-                    _end_chunk_notification(i - 1, (i - 1) == _row_count);
+                    _end_chunk_notification(i - 1, (i - 1) == _end_bound);
             }
         }
 
@@ -90,9 +90,9 @@ namespace EvsaRex.EMRSBulkUpload {
         /// </summary>
         /// <param name="absolute_row_number">row number within the whole source</param>
         public int RowsInChunk(int absolute_row_number) {
-            // The remainder of the row number by threshold, with 0 mapped to a full chunk. With
-            // threshold 3, row 6 gives 3 and row 7 gives 1.
-            int mod = absolute_row_number % _threshold;
+            // The remainder of the row count up to this row by threshold, with 0 mapped to a full
+            // chunk. With threshold 3 and rows from 1, row 6 gives 3 and row 7 gives 1.
+            int mod = (absolute_row_number - _start_bound + 1) % _threshold;
             return ((mod == 0) ? _threshold : mod);
         }
 

@@ -40,13 +40,13 @@ namespace EvsaRex.EMRSBulkUpload {
 
         /// <summary>
         /// Set by the first operation response and cleared when the consumer task finishes. While
-        /// it is set, further responses are only queued.
+        /// it is set, further responses are only queued and the operation counts as in flight.
         /// </summary>
         bool _is_processing_table;
 
         public bool IsRequestInFlight {
             get {
-                return _api_connector.IsRequestInFlight;
+                return _api_connector.IsRequestInFlight || _is_processing_table;
             }
         }
         #region Private Fields
@@ -304,7 +304,7 @@ namespace EvsaRex.EMRSBulkUpload {
                     System.Action<Element, int> row_appender = (e, r) => {
                         var col = e.AppendElement().GetElement("Columns");
 
-                        for (int c = c_start_idx; c <= cols; c++)
+                        for (int c = c_start_idx; c <= c_end_idx; c++)
                             col.AppendElement().SetElement("Value", Convert.ToString(table_data[r, c]));
                     };
 
@@ -333,9 +333,9 @@ namespace EvsaRex.EMRSBulkUpload {
                     rbc.RegisterOnEndChunkNotification((r, is_last_chunk) => {
                         var r_cnt = rbc.RowsInChunk(r);
                         // The first chunk already contains its header. Later chunks add one for
-                        // the repeated header. For example, threshold 3 and an end row of 6 give 3
-                        // + 1 = 4 rows.
-                        var n_rows = (r <= threshold) ? r_cnt : r_cnt + 1;
+                        // the repeated header. For example, threshold 3 and an end row of 6 from
+                        // row 1 give 3 + 1 = 4 rows.
+                        var n_rows = (r - r_start_idx < threshold) ? r_cnt : r_cnt + 1;
 
                         el_table.SetElement("numRows", n_rows);
 

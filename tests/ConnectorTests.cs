@@ -17,7 +17,13 @@ namespace EvsaRex.EMRSBulkUpload.Tests {
         public object FilterData;
         public string Error;
 
+        /// <summary>
+        /// Reset to keep the connector writing the table until it is set again
+        /// </summary>
+        public readonly ManualResetEventSlim Writing = new ManualResetEventSlim(true);
+
         public void ProcessTable(object[,] table_data, string table_name, string batch_msg) {
+            Writing.Wait();
             Table = table_data;
             TableName = table_name;
             BatchMessage = batch_msg;
@@ -87,15 +93,20 @@ namespace EvsaRex.EMRSBulkUpload.Tests {
             Assert.Equal("Error Loading Operations...", connector.GetCategoryById((int)TransientCatIndices.ERR_LOADING).CategoryName);
         }
 
-        [Fact]
-        public void UploadsATableInChunksAndGetsItBackWhole() {
+        /// <summary>
+        /// A spreadsheet's tables are 1-based; a zero-based block must go up the same way
+        /// </summary>
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0)]
+        public void UploadsATableInChunksAndGetsItBackWhole(int lower_bound) {
             using var connector = Connect();
-            var table = (object[,])Array.CreateInstance(typeof(object), new[] { 8, 2 }, new[] { 1, 1 });
-            table[1, 1] = "Ticker";
-            table[1, 2] = "Price";
-            for (int r = 2; r <= 8; r++) {
-                table[r, 1] = "T" + r;
-                table[r, 2] = r * 10;
+            var table = (object[,])Array.CreateInstance(typeof(object), new[] { 8, 2 }, new[] { lower_bound, lower_bound });
+            table[lower_bound, lower_bound] = "Ticker";
+            table[lower_bound, lower_bound + 1] = "Price";
+            for (int r = lower_bound + 1; r < lower_bound + 8; r++) {
+                table[r, lower_bound] = "T" + r;
+                table[r, lower_bound + 1] = r * 10;
             }
             var filter_data = new object();
 
@@ -105,7 +116,7 @@ namespace EvsaRex.EMRSBulkUpload.Tests {
             Assert.Equal(new[] { 8, 2 }, new[] { _processor.Table.GetLength(0), _processor.Table.GetLength(1) });
             for (int r = 0; r < 8; r++)
                 for (int c = 0; c < 2; c++)
-                    Assert.Equal(Convert.ToString(table[r + 1, c + 1]), _processor.Table[r, c]);
+                    Assert.Equal(Convert.ToString(table[r + lower_bound, c + lower_bound]), _processor.Table[r, c]);
             Assert.StartsWith("OFC_EMRS_", _processor.TableName);
             Assert.Equal("Batch 1: 3 rows received", _processor.BatchMessage);
             Assert.Same(filter_data, _processor.FilterData);
@@ -115,11 +126,17 @@ namespace EvsaRex.EMRSBulkUpload.Tests {
         public void RunsAnOperationWithoutATable() {
             using var connector = Connect();
 
+            _processor.Writing.Reset();
             Assert.True(connector.ProcessOperationInChunks("Book1.xlsx", 1, 11, 112, "BP1001", null, 3));
+
+            // Until its answer is written, the operation is in flight and no other may start
+            Assert.True(connector.IsRequestInFlight);
+            _processor.Writing.Set();
             _processor.Wait();
 
             Assert.Equal(new object[,] { { "Ticker", "Name", "Currency" } }, _processor.Table);
             Assert.Null(_processor.FilterData);
+            Assert.True(SpinWait.SpinUntil(() => !connector.IsRequestInFlight, TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
