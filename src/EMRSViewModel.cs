@@ -238,9 +238,12 @@ namespace EvsaRex.EMRSBulkUpload
         private void EndFetchActivityAsync(object sender, RunWorkerCompletedEventArgs e)
         {
             // Result is the (success, bpid) pair stored by FetchActivityAsync. Item2 is the BPID
-            // this fetch ran for, which can differ from the current selection if the user picked
-            // again while it ran.
+            // this fetch ran for. If the user picked again while it ran, a later fetch follows
+            // and this result is dropped.
             var wrk_res = e.Result as Tuple<bool, string>;
+            if (wrk_res.Item2 != _vm_bpid)
+                return;
+
             if (wrk_res.Item1)
             {
                 // The collection is replaced rather than edited, and the property has no notifying
@@ -289,8 +292,9 @@ namespace EvsaRex.EMRSBulkUpload
             string bpid = Convert.ToString(e.Argument);
 
             // This runs on a pool thread. ActiveWorkbook holds whatever OnActivateRequested last
-            // stored.
-            success = _bas_connector.GetAllowedActivities(ActiveWorkbook, bpid);
+            // stored. Fetches take turns on the connector, which holds one category list.
+            lock (_bas_connector)
+                success = _bas_connector.GetAllowedActivities(ActiveWorkbook, bpid);
 
             // NOTE: this is strictly not required. We can use e.Result to 
             // convey back to the main/calling function whatever it needs to know after
@@ -359,8 +363,8 @@ namespace EvsaRex.EMRSBulkUpload
         }
         /// <summary>
         /// A fresh worker is made for each BPID choice, because a busy BackgroundWorker cannot be
-        /// restarted. Fetches can overlap if the BPID changes quickly. Each worker raises
-        /// completion on the context captured when RunWorkerAsync is called.
+        /// restarted. If the BPID changes quickly, the fetches run one after another. Each worker
+        /// raises completion on the context captured when RunWorkerAsync is called.
         /// </summary>
         private BackgroundWorker CreateAsyncActivityFetcherWorker()
         {
@@ -469,6 +473,12 @@ namespace EvsaRex.EMRSBulkUpload
                 // Stay open for subsequent operations
                 bool_call_deactivate = false;
             }
+            catch (Exception exc)
+            {
+                // Nothing observes the task this runs on, so the failure is reported here
+                _logger.Error(exc.GetBaseException());
+                ReportError("Request Failed");
+            }
             finally
             {
                 if (bool_call_deactivate)
@@ -549,14 +559,16 @@ namespace EvsaRex.EMRSBulkUpload
                     // Since Category has changed, we need to REINITIALIZE the ActivityList!
                     VM_ActivityList = _bas_connector.GetCategoryById(_vm_category_id).ActivityList;
 
+                    // Activity ids are unique only within their category, so the cached id is
+                    // cleared first and the activity setter always rebuilds the operation list.
+                    _vm_activity_id = int.MinValue;
+
                     // we need to select the first index across the whole family of listboxes
                     VM_ActivityId = VM_ActivityList[0].ActivityId;
 
                     // The list notifications come after the id cascade, so the operation list is
                     // already refreshed when the boxes rebind. VM_ActivityList[0] needs at least
-                    // one activity, and an empty list throws ArgumentOutOfRangeException. The
-                    // activity setter ignores an unchanged id, so the operation list is rebuilt
-                    // only when this first activity id differs from the current one.
+                    // one activity, and an empty list throws ArgumentOutOfRangeException.
                     NotifyPropertyChanged(nameof(VM_ActivityList));
                     NotifyPropertyChanged(nameof(VM_ActivityId));
                 }
