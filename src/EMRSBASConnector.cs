@@ -136,29 +136,29 @@ namespace EvsaRex.EMRSBulkUpload {
         /// error path, each with one activity and one operation.
         /// </summary>
         public List<Category> CreateTransientCategories() {
-            var invalid_op_id = -1;
-            var invalid_act_id = -2;
+            var loading_id = (int)TransientCatIndices.LOADING;
+            var err_loading_id = (int)TransientCatIndices.ERR_LOADING;
             
             var op_list = new List<Operation>() {
-                    new Operation(invalid_op_id, "Loading..."),
-                    new Operation(invalid_act_id, "Error Loading Operations...")
+                    new Operation(loading_id, "Loading..."),
+                    new Operation(err_loading_id, "Error Loading Operations...")
             };
 
-            var op_list_1 = new List<Activity>() {
-                    new Activity(invalid_op_id, "Loading..."),
-                    new Activity(invalid_act_id, "Error Loading Activities...")
+            var act_list = new List<Activity>() {
+                    new Activity(loading_id, "Loading..."),
+                    new Activity(err_loading_id, "Error Loading Activities...")
                 };
 
-            op_list_1[0].OperationList.Add(op_list[0]);
-            op_list_1[1].OperationList.Add(op_list[1]);
+            act_list[0].OperationList.Add(op_list[0]);
+            act_list[1].OperationList.Add(op_list[1]);
 
             var cat_list = new List<Category>() {
-                    new Category(invalid_op_id, "Loading..."),
-                    new Category(invalid_act_id, "Error Loading Operations...")
+                    new Category(loading_id, "Loading..."),
+                    new Category(err_loading_id, "Error Loading Operations...")
                 };
 
-            cat_list[0].ActivityList.Add(op_list_1[0]);
-            cat_list[1].ActivityList.Add(op_list_1[1]);
+            cat_list[0].ActivityList.Add(act_list[0]);
+            cat_list[1].ActivityList.Add(act_list[1]);
 
             // Replaces the current list, so any previously fetched categories are dropped.
             CategoryList = cat_list;
