@@ -89,7 +89,7 @@ namespace EvsaRex.EMRSBulkUpload {
             // caller's object travels with the request and comes back on the response messages.
             var c = corr_id != null ? new CorrelationID(corr_id) : new CorrelationID();
 
-            _session.SendRequest(r, new CorrelationID(c));
+            _session.SendRequest(r, c);
             _logger.Debug("Sent Request: " + r);
 
             // Stays true from the moment the request is sent until the finally block runs, whether

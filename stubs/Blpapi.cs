@@ -45,11 +45,6 @@ namespace Bloomberglp.Blpapi {
             IsObject = true;
             Object = obj;
         }
-
-        public CorrelationID(CorrelationID other) {
-            IsObject = other.IsObject;
-            Object = other.Object;
-        }
     }
 
     /// <summary>
