@@ -350,7 +350,7 @@ namespace EvsaRex.EMRSBulkUpload
                 if (_bas_connector == null)
                 {
                     // This is a long process which does BPIPE connection too
-                    _bas_connector = new EMRSBASConnector(this as ITableDataProcessor);
+                    _bas_connector = new EMRSBASConnector(this);
 
                     // Convey back to the complete-work-handler whether the connect succeeded or not, and if failure, why?
                     e.Result = _bas_connector.GetBPIDs();
