@@ -26,11 +26,6 @@ namespace EvsaRex.EMRSBulkUpload {
         int _end_bound;
 
         /// <summary>
-        /// total count of data-points to be processed
-        /// </summary>
-        int _row_count;
-
-        /// <summary>
         /// Function that implements how to identify if a row is the end
         /// of the current bound.
         /// </summary>
@@ -59,7 +54,6 @@ namespace EvsaRex.EMRSBulkUpload {
             _threshold = threshold;
             _start_bound = bounds_start_idx;
             _end_bound = bounds_end_idx;
-            _row_count = _end_bound - _start_bound + 1;
 
             // A chunk begins at every threshold-th row from the start and ends past the last row.
             // For threshold 3 and rows 1 to 7, chunks start at rows 1, 4 and 7.
